@@ -1,0 +1,52 @@
+using Garretor.Core;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Threading.Tasks;
+
+namespace Garretor.DataBuses
+{
+    /// <summary>
+    /// 默认的数据总线  回调
+    /// </summary>
+    public class DefaultBindingCallbackDataBus<TNode> : DataBusBase<TNode>, IBindingCallbackDataBus<TNode> where TNode : INode, INodeInternal, new()
+    {
+        public DefaultBindingCallbackDataBus(DataBusConfig config, ITransmitter transmitter, ILogger<DataBusBase<TNode>> logger) : base(config, transmitter, logger)
+        {
+        }
+
+        /// <summary>
+        /// Stays null until BindBuffer runs; while null, each timer tick returns early and nothing
+        /// is sent.
+        /// </summary>
+        private Func<byte[]> _getData;
+        /// <summary>
+        /// 绑定数据回调
+        /// </summary>
+        public void BindBuffer(Func<byte[]> getData)
+        {
+            Check.NotNull(getData, "getData");
+            _getData = getData;
+        }
+
+        /// <summary>
+        /// 数据更新
+        /// </summary>
+        public async Task UpdateAsync()
+        {
+            await base.UpdateAsync();
+        }
+
+        protected override void OnRefreshTimerCallback(object state)
+        {
+            // Returning here also skips rescheduling, because the base callback is what re-arms
+            // the timer.
+            if (_getData == null) return;
+            // A null result from the callback would throw on Length, and the exception would
+            // escape on the timer thread.
+            var bs = _getData.Invoke();
+            // Copies the callback's bytes into the node before the base callback sends them.
+            CurrentNode.UpdateData(bs, 0, bs.Length);
+            base.OnRefreshTimerCallback(state);
+        }
+    }
+}
