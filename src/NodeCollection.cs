@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,6 +34,11 @@ namespace Garretor.DataBuses
                 return _nodes.FirstOrDefault(n => n.Name == name);
             }
         }
+
+        /// <summary>
+        /// 对每个节点执行操作
+        /// </summary>
+        internal void ForEach(Action<TNode> action) => _nodes.ForEach(action);
 
         /// <summary>
         /// 遍历
