@@ -107,7 +107,8 @@ namespace Garretor.DataBuses.Tests
             peer.Start();
             WaitUntil(() => copy.OnLine);
             peer.Stop();
-            WaitUntil(() => !copy.OnLine);
+            Thread.Sleep(100);
+            Assert.False(copy.OnLine);
             receiver.Stop();
         }
 
