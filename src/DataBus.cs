@@ -50,7 +50,7 @@ namespace Garretor.DataBuses
         /// </summary>
         public int RefreshFrequency => Config.RefreshFrequency;
 
-        private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+        private CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
         private readonly ILogger _logger;
 
@@ -123,15 +123,16 @@ namespace Garretor.DataBuses
         private void StartRefresh()
         {
             // Both due time and period are RefreshFrequency milliseconds; the callback overrides
-            // the period after each run.
+            // the period after each run. A fresh token source lets a Start after Stop keep sending.
+            _cancellationTokenSource = new CancellationTokenSource();
             _refreshTimer.Change(Config.RefreshFrequency, Config.RefreshFrequency);
         }
 
         private void StopRefresh()
         {
-            // Only sets the flag; the timer stops at the end of the next in-flight send, not
-            // immediately.
+            // Disarms the timer; the flag keeps an in-flight send from re-arming it when it ends.
             _cancellationTokenSource.Cancel();
+            _refreshTimer.Change(-1, 0);
         }
 
         protected virtual void OnRefreshTimerCallback(object state)
@@ -142,6 +143,7 @@ namespace Garretor.DataBuses
             UpdateAsync().ContinueWith(t =>
             {
                 _refreshStopwatch.Stop();
+                if (t.Status != TaskStatus.RanToCompletion || !t.Result) _logger?.LogWarning(t.Exception, "DataBusBase 发送失败");
                 if (_cancellationTokenSource.IsCancellationRequested)
                 {
                     _refreshTimer.Change(-1, 0);
@@ -183,8 +185,6 @@ namespace Garretor.DataBuses
         {
             Transmitter.Stop();
             Nodes.ForEach(node => node.IsStarted = false);
-            // The token source is never reset, so Start after Stop arms the timer but it stops
-            // after its first send.
             StopRefresh();
             _logger?.LogInformation("DataBusBase 停止");
         }

@@ -12,7 +12,13 @@ namespace Garretor.DataBuses
     {
         public DefaultBindingCallbackDataBus(DataBusConfig config, ITransmitter transmitter, ILogger<DataBusBase<TNode>> logger) : base(config, transmitter, logger)
         {
+            _logger = logger;
         }
+
+        /// <summary>
+        /// 日志
+        /// </summary>
+        private readonly ILogger _logger;
 
         /// <summary>
         /// Stays null until BindBuffer runs; while null, each timer tick returns early and nothing
@@ -38,14 +44,21 @@ namespace Garretor.DataBuses
 
         protected override void OnRefreshTimerCallback(object state)
         {
-            // Returning here also skips rescheduling, because the base callback is what re-arms
-            // the timer.
+            // Returning here skips this tick only; the timer keeps its period and fires again.
             if (_getData == null) return;
-            // A null result from the callback would throw on Length, and the exception would
-            // escape on the timer thread.
-            var bs = _getData.Invoke();
-            // Copies the callback's bytes into the node before the base callback sends them.
-            CurrentNode.UpdateData(bs, 0, bs.Length);
+            // A callback that throws or returns null is logged and its tick skipped, so nothing
+            // escapes on the timer thread.
+            try
+            {
+                var bs = _getData.Invoke();
+                // Copies the callback's bytes into the node before the base callback sends them.
+                CurrentNode.UpdateData(bs, 0, bs.Length);
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogError(ex, "DataBusBase 数据回调失败");
+                return;
+            }
             base.OnRefreshTimerCallback(state);
         }
     }

@@ -86,6 +86,15 @@ namespace Garretor.DataBuses.Tests
             await sender.UpdateData(new byte[] { 9 }, 0, 1);
             Thread.Sleep(100);
             Assert.Equal(new byte[] { 7, 8 }, copy.GetData());
+
+            // Started again, the bus goes on sending on the timer, not just once.
+            int sends = 0;
+            var device = new LoopbackTransmitter(medium);
+            device.NewData += (s, packet) => { if (packet.NodeId == 1) Interlocked.Increment(ref sends); };
+            device.Start();
+            sender.Start();
+            WaitUntil(() => Volatile.Read(ref sends) >= 5);
+            sender.Stop();
             peer.Stop();
         }
 
@@ -190,6 +199,16 @@ namespace Garretor.DataBuses.Tests
             WaitUntil(() => copy.GetData().SequenceEqual(new byte[] { 1 }));
             value = 2;
             WaitUntil(() => copy.GetData().SequenceEqual(new byte[] { 2 }));
+
+            // A callback that throws or returns null skips its tick; later ticks still send.
+            int calls = 0;
+            bus.BindBuffer(() =>
+            {
+                calls++;
+                if (calls == 1) throw new InvalidOperationException("not ready");
+                return calls == 2 ? null : new byte[] { 3 };
+            });
+            WaitUntil(() => copy.GetData().SequenceEqual(new byte[] { 3 }));
             bus.Stop();
             peer.Stop();
         }
