@@ -132,21 +132,21 @@ namespace Garretor.DataBuses
         {
             // Disarms the timer; the flag keeps an in-flight send from re-arming it when it ends.
             _cancellationTokenSource.Cancel();
-            _refreshTimer.Change(-1, 0);
+            _refreshTimer.Change(Timeout.Infinite, 0);
         }
 
         protected virtual void OnRefreshTimerCallback(object state)
         {
             _refreshStopwatch.Restart();
             // Pauses the timer so a slow send cannot overlap with the next tick.
-            _refreshTimer.Change(-1, 0);
+            _refreshTimer.Change(Timeout.Infinite, 0);
             UpdateAsync().ContinueWith(t =>
             {
                 _refreshStopwatch.Stop();
                 if (t.Status != TaskStatus.RanToCompletion || !t.Result) _logger?.LogWarning(t.Exception, "DataBusBase 发送失败");
                 if (_cancellationTokenSource.IsCancellationRequested)
                 {
-                    _refreshTimer.Change(-1, 0);
+                    _refreshTimer.Change(Timeout.Infinite, 0);
                 }
                 else
                 {
