@@ -21,7 +21,7 @@ namespace Garretor.DataBuses
         {
             // ArraySegment is a struct, so this check never fails; an empty default segment would
             // bind a node with no backing array.
-            Check.NotNull(buffer, "buffer");
+            Check.NotNull(buffer, nameof(buffer));
             // Binding replaces the node's segment, so later sends read the caller's memory
             // directly; DefaultNode throws unless the node is the current one.
             this.CurrentNode.BindBuffer(buffer);

@@ -30,7 +30,7 @@ namespace Garretor.DataBuses
         /// </summary>
         public void BindBuffer(Func<byte[]> getData)
         {
-            Check.NotNull(getData, "getData");
+            Check.NotNull(getData, nameof(getData));
             _getData = getData;
         }
 
