@@ -97,9 +97,9 @@ namespace Garretor.DataBuses
             // ToDictionary throws on a duplicate NodeId, and a null Config.Nodes throws here.
             _nodes = new ConcurrentDictionary<int, TNode>(Config.Nodes.Select(nodeInfo =>
             {
-                TNode nodeBase = new TNode();
-                nodeBase.Config(nodeInfo);
-                return nodeBase;
+                TNode node = new TNode();
+                node.Config(nodeInfo);
+                return node;
             }).ToDictionary(node => node.NodeId));
             Nodes = new NodeCollection<TNode>(_nodes.Values);
             // First throws unless exactly one or more nodes are marked IsCurrent; only the first

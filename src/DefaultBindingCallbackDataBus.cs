@@ -50,9 +50,9 @@ namespace Garretor.DataBuses
             // escapes on the timer thread.
             try
             {
-                var bs = _getData.Invoke();
+                var data = _getData.Invoke();
                 // Copies the callback's bytes into the node before the base callback sends them.
-                CurrentNode.UpdateData(bs, 0, bs.Length);
+                CurrentNode.UpdateData(data, 0, data.Length);
             }
             catch (Exception ex)
             {
