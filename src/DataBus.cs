@@ -52,7 +52,7 @@ namespace Garretor.DataBuses
 
         private CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
-        private readonly ILogger _logger;
+        protected readonly ILogger Logger;
 
         /// <summary>
         /// Keyed by NodeId so received packets find their node; InitNodes replaces this instance.
@@ -70,7 +70,7 @@ namespace Garretor.DataBuses
             // dropped or looked up in the empty table.
             Transmitter.NewData += NewData;
 
-            _logger = logger;
+            Logger = logger;
 
             InitNodes();
             InitRefreshTimer();
@@ -143,7 +143,7 @@ namespace Garretor.DataBuses
             UpdateAsync().ContinueWith(t =>
             {
                 _refreshStopwatch.Stop();
-                if (t.Status != TaskStatus.RanToCompletion || !t.Result) _logger?.LogWarning(t.Exception, "DataBusBase 发送失败");
+                if (t.Status != TaskStatus.RanToCompletion || !t.Result) Logger?.LogWarning(t.Exception, "DataBusBase 发送失败");
                 if (_cancellationTokenSource.IsCancellationRequested)
                 {
                     _refreshTimer.Change(Timeout.Infinite, 0);
@@ -178,7 +178,7 @@ namespace Garretor.DataBuses
             // Marks nodes started before the timer runs so OnLine can be true once data arrives.
             Nodes.ForEach(node => node.IsStarted = true);
             StartRefresh();
-            _logger?.LogInformation("DataBusBase 启动");
+            Logger?.LogInformation("DataBusBase 启动");
         }
 
         public virtual void Stop()
@@ -186,7 +186,7 @@ namespace Garretor.DataBuses
             Transmitter.Stop();
             Nodes.ForEach(node => node.IsStarted = false);
             StopRefresh();
-            _logger?.LogInformation("DataBusBase 停止");
+            Logger?.LogInformation("DataBusBase 停止");
         }
 
         public override string ToString()

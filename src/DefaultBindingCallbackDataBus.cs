@@ -12,13 +12,7 @@ namespace Garretor.DataBuses
     {
         public DefaultBindingCallbackDataBus(DataBusConfig config, ITransmitter transmitter, ILogger<DataBusBase<TNode>> logger) : base(config, transmitter, logger)
         {
-            _logger = logger;
         }
-
-        /// <summary>
-        /// 日志
-        /// </summary>
-        private readonly ILogger _logger;
 
         /// <summary>
         /// Stays null until BindBuffer runs; while null, each timer tick returns early and nothing
@@ -56,7 +50,7 @@ namespace Garretor.DataBuses
             }
             catch (Exception ex)
             {
-                _logger?.LogError(ex, "DataBusBase 数据回调失败");
+                Logger?.LogError(ex, "DataBusBase 数据回调失败");
                 return;
             }
             base.OnRefreshTimerCallback(state);
